@@ -1,0 +1,135 @@
+/*
+ * The tests' harness: one window at a time, made as Program makes it on a UI thread of its own,
+ * with the helper stand-in beside it, their own data and home folders, and every line that the
+ * window, the Win32 stand-in and the helper print kept for the test to wait on.
+ */
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.WinForms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PocketCrew.Tests
+{
+    sealed class Run : IDisposable
+    {
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "pocketcrew-tests-" + Process.GetCurrentProcess().Id);
+        public static readonly string Home = Path.Combine(Root, "home"), Data = Path.Combine(Root, "data", "PocketCrewTest");
+        public static readonly string StateFile = Path.Combine(Home, "pc-window.json");
+        /// <summary>
+        /// What was printed so far: the window's standard output, the helper's, and the Win32
+        /// stand-in's standard error, which goes to a file.
+        /// </summary>
+        static readonly List<string> printed = new List<string>();
+        static readonly string errors = Path.Combine(Root, "stderr.txt");
+
+        [DllImport("libc")] static extern int open(string path, int flags, int mode);
+        [DllImport("libc")] static extern int dup2(int from, int to);
+
+        static Run()
+        {
+            Directory.CreateDirectory(Home);
+            Environment.SetEnvironmentVariable("POCKETCREW_TEST", "1");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+            Environment.SetEnvironmentVariable("CLAUDE_TALK_HOME", Home);
+            Console.SetOut(new Lines());
+            dup2(open(errors, 0x241 /* O_WRONLY | O_CREAT | O_TRUNC */, 0x1a4), 2);
+            Application.EnableVisualStyles();
+            var ui = new Thread(() => { foreach (var run in windows.GetConsumingEnumerable()) run(); }) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+        }
+
+        /// <summary>
+        /// Every window runs on this one UI thread, one after another: Mono's Windows Forms posts
+        /// to a synchronisation context bound to the first thread that used it.
+        /// </summary>
+        static readonly BlockingCollection<Action> windows = new BlockingCollection<Action>();
+
+        sealed class Lines : StringWriter { public override void WriteLine(string line) { lock (printed) printed.Add(line); } }
+
+        public MainWindow Window;
+        public Process Helper;
+        int mark, errorMark;
+
+        /// <summary>
+        /// Starts the helper unless told not to, then the window, and waits until it has started.
+        /// </summary>
+        public Run(bool helper = true, bool connect = true, bool main = false)
+        {
+            lock (printed) mark = printed.Count;
+            errorMark = File.ReadAllLines(errors).Length;
+            if (helper) StartHelper();
+            windows.Add(() => { if (main) typeof(MainWindow).Assembly.EntryPoint.Invoke(null, null); else Application.Run(Window = new MainWindow()); });
+            Expect("web shows data:");
+            Window = Window ?? Application.OpenForms.OfType<MainWindow>().Single();
+            if (helper && connect) Expect("web shows http");
+        }
+
+        public void StartHelper()
+        {
+            File.Delete(StateFile);
+            Helper = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Repo, "stubs", "helper.py") + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            Helper.OutputDataReceived += (s, e) => { if (e.Data != null) lock (printed) printed.Add(e.Data); };
+            Helper.BeginOutputReadLine();
+            for (int i = 0; i < 100 && !File.Exists(StateFile); i++) Thread.Sleep(50);
+        }
+
+        public static string Repo => Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
+
+        /// <summary>
+        /// Runs the call on the window's UI thread.
+        /// </summary>
+        public T On<T>(Func<T> call) => (T)Window.Invoke(call);
+        public void On(Action call) => Window.Invoke(call);
+        /// <summary>
+        /// One line of the page console, as typed.
+        /// </summary>
+        public void Type(string line) => On(() => WebView2.Type(line));
+        public T Field<T>(string name) => On(() => (T)typeof(MainWindow).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Window));
+        public void Call(string name, params object[] args) => On(() => typeof(MainWindow).GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(Window, args));
+
+        /// <summary>
+        /// The lines printed since the mark: the Win32 stand-in's first, then the others.
+        /// </summary>
+        public List<string> Seen()
+        {
+            var lines = File.ReadAllLines(errors).Skip(errorMark).ToList();
+            lock (printed) lines.AddRange(printed.Skip(mark));
+            return lines;
+        }
+        /// <summary>
+        /// Waits for a line that holds the text and moves the mark past it, so that the next
+        /// Expect reads only what follows.
+        /// </summary>
+        public string Expect(string text, int ms = 10000)
+        {
+            for (var wait = Stopwatch.StartNew(); wait.ElapsedMilliseconds < ms; Thread.Sleep(50))
+            {
+                var errs = File.ReadAllLines(errors);
+                int i = Array.FindIndex(errs, errorMark, l => l.Contains(text));
+                if (i >= 0) { errorMark = i + 1; return errs[i]; }
+                lock (printed)
+                {
+                    i = printed.FindIndex(mark, l => l.Contains(text));
+                    if (i >= 0) { mark = i + 1; return printed[i]; }
+                }
+            }
+            throw new Xunit.Sdk.XunitException("never printed: " + text + "\n" + string.Join("\n", Seen()));
+        }
+
+        public void Dispose()
+        {
+            try { if (!Window.IsDisposed) On(() => Window.Close()); } catch (ObjectDisposedException) { }
+            if (Helper != null && !Helper.HasExited) Helper.Kill();
+        }
+    }
+}
