@@ -58,15 +58,14 @@ namespace PocketCrew.Tests
 
         public MainWindow Window;
         public Process Helper;
-        int mark, errorMark;
+        int mark;
 
         /// <summary>
         /// Starts the helper unless told not to, then the window, and waits until it has started.
         /// </summary>
         public Run(bool helper = true, bool connect = true, bool main = false)
         {
-            lock (printed) mark = printed.Count;
-            errorMark = File.ReadAllLines(errors).Length;
+            lock (printed) mark = All().Count;
             if (helper) StartHelper();
             windows.Add(() => { if (main) typeof(MainWindow).Assembly.EntryPoint.Invoke(null, null); else Application.Run(Window = new MainWindow()); });
             Expect("web shows data:");
@@ -74,13 +73,19 @@ namespace PocketCrew.Tests
             if (helper && connect) Expect("web shows http");
         }
 
-        public void StartHelper()
+        /// <summary>
+        /// Starts the helper stand-in, which writes its state file under the home given.
+        /// </summary>
+        public void StartHelper(string home = null)
         {
-            File.Delete(StateFile);
-            Helper = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Repo, "stubs", "helper.py") + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            home = home ?? Home;
+            File.Delete(Path.Combine(home, "pc-window.json"));
+            var start = new ProcessStartInfo("python3", "\"" + Path.Combine(Repo, "stubs", "helper.py") + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            start.EnvironmentVariables["CLAUDE_TALK_HOME"] = home;
+            Helper = Process.Start(start);
             Helper.OutputDataReceived += (s, e) => { if (e.Data != null) lock (printed) printed.Add(e.Data); };
             Helper.BeginOutputReadLine();
-            for (int i = 0; i < 100 && !File.Exists(StateFile); i++) Thread.Sleep(50);
+            for (int i = 0; i < 100 && !File.Exists(Path.Combine(home, "pc-window.json")); i++) Thread.Sleep(50);
         }
 
         public static string Repo => Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
@@ -98,31 +103,30 @@ namespace PocketCrew.Tests
         public void Call(string name, params object[] args) => On(() => typeof(MainWindow).GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(Window, args));
 
         /// <summary>
-        /// The lines printed since the mark: the Win32 stand-in's first, then the others.
+        /// Every line so far, the stand-in's standard error read in as it grows; Expect blanks the
+        /// lines it has taken.
         /// </summary>
-        public List<string> Seen()
+        static List<string> All()
         {
-            var lines = File.ReadAllLines(errors).Skip(errorMark).ToList();
-            lock (printed) lines.AddRange(printed.Skip(mark));
-            return lines;
+            var errs = File.ReadAllLines(errors);
+            printed.AddRange(errs.Skip(errorsRead));
+            errorsRead = errs.Length;
+            return printed;
         }
+        static int errorsRead;
+        public List<string> Seen() { lock (printed) return All().Skip(mark).Where(l => l != null).ToList(); }
         /// <summary>
-        /// Waits for a line that holds the text and moves the mark past it, so that the next
-        /// Expect reads only what follows.
+        /// Waits for a line of this run that holds the text and has not been taken yet.
         /// </summary>
         public string Expect(string text, int ms = 10000)
         {
             for (var wait = Stopwatch.StartNew(); wait.ElapsedMilliseconds < ms; Thread.Sleep(50))
-            {
-                var errs = File.ReadAllLines(errors);
-                int i = Array.FindIndex(errs, errorMark, l => l.Contains(text));
-                if (i >= 0) { errorMark = i + 1; return errs[i]; }
                 lock (printed)
                 {
-                    i = printed.FindIndex(mark, l => l.Contains(text));
-                    if (i >= 0) { mark = i + 1; return printed[i]; }
+                    var all = All();
+                    int i = all.FindIndex(mark, l => l != null && l.Contains(text));
+                    if (i >= 0) { var line = all[i]; all[i] = null; return line; }
                 }
-            }
             throw new Xunit.Sdk.XunitException("never printed: " + text + "\n" + string.Join("\n", Seen()));
         }
 
