@@ -593,8 +593,9 @@ html,body{height:100%;margin:0}body{display:flex;flex-direction:column;backgroun
             if (m.Msg == Native.WM_WINDOWPOSCHANGED)
             {
                 bool z = Native.IsZoomed(Handle), ic = Native.IsIconic(Handle);
-                // This is the moment of leaving maximised or minimised for the normal state.
-                if ((wasZoomed || wasIconic) && !z && !ic)
+                // This is the moment of leaving maximised or minimised for the normal state. Mono
+                // sends this message without a WINDOWPOS, and then there is no size to hold.
+                if ((wasZoomed || wasIconic) && !z && !ic && m.LParam != IntPtr.Zero)
                 {
                     var wp = Marshal.PtrToStructure<Native.WINDOWPOS>(m.LParam);
                     restored = new Size(wp.cx, wp.cy);

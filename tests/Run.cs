@@ -23,7 +23,7 @@ namespace PocketCrew.Tests
     {
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "pocketcrew-tests-" + Process.GetCurrentProcess().Id);
         public static readonly string Home = Path.Combine(Root, "home"), Data = Path.Combine(Root, "data", "PocketCrewTest");
-        public static readonly string StateFile = Path.Combine(Home, "pc-window.json");
+        public static readonly string StateFile = Path.Combine(Home, "pc-window.json"), Opened = Path.Combine(Root, "opened.txt");
         /// <summary>
         /// What was printed so far: the window's standard output, the helper's, and the Win32
         /// stand-in's standard error, which goes to a file.
@@ -40,10 +40,15 @@ namespace PocketCrew.Tests
             Environment.SetEnvironmentVariable("POCKETCREW_TEST", "1");
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
             Environment.SetEnvironmentVariable("CLAUDE_TALK_HOME", Home);
+            // A recording xdg-open stands first on PATH, for what goes to the default browser.
+            Directory.CreateDirectory(Path.Combine(Root, "bin"));
+            File.WriteAllText(Path.Combine(Root, "bin", "xdg-open"), "#!/bin/sh\necho \"$1\" >> \"" + Opened + "\"\n");
+            Process.Start("chmod", "+x \"" + Path.Combine(Root, "bin", "xdg-open") + "\"").WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
             Console.SetOut(new Lines());
             dup2(open(errors, 0x241 /* O_WRONLY | O_CREAT | O_TRUNC */, 0x1a4), 2);
             Application.EnableVisualStyles();
-            var ui = new Thread(() => { foreach (var run in windows.GetConsumingEnumerable()) run(); }) { IsBackground = true };
+            var ui = new Thread(() => { foreach (var run in windows.GetConsumingEnumerable()) try { run(); } catch (Exception e) { Console.WriteLine(e); } }) { IsBackground = true };
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
         }
@@ -63,14 +68,15 @@ namespace PocketCrew.Tests
         /// <summary>
         /// Starts the helper unless told not to, then the window, and waits until it has started.
         /// </summary>
-        public Run(bool helper = true, bool connect = true, bool main = false)
+        public Run(bool helper = true, bool main = false)
         {
             lock (printed) mark = All().Count;
             if (helper) StartHelper();
             windows.Add(() => { if (main) typeof(MainWindow).Assembly.EntryPoint.Invoke(null, null); else Application.Run(Window = new MainWindow()); });
-            Expect("web shows data:");
+            // A quick hello can supersede the waiting page before it shows.
+            try { Expect(helper ? "web shows http" : "web shows data:"); }
+            catch { Dispose(); throw; }
             Window = Window ?? Application.OpenForms.OfType<MainWindow>().Single();
-            if (helper && connect) Expect("web shows http");
         }
 
         /// <summary>
@@ -132,7 +138,8 @@ namespace PocketCrew.Tests
 
         public void Dispose()
         {
-            try { if (!Window.IsDisposed) On(() => Window.Close()); } catch (ObjectDisposedException) { }
+            var window = Window ?? Application.OpenForms.OfType<MainWindow>().SingleOrDefault();
+            try { if (window != null && !window.IsDisposed) window.Invoke(new Action(window.Close)); } catch (ObjectDisposedException) { }
             if (Helper != null && !Helper.HasExited) Helper.Kill();
         }
     }
