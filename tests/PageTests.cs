@@ -13,17 +13,22 @@ namespace PocketCrew.Tests
 {
     public class PageTests
     {
+        /// <summary>
+        /// What the recording xdg-open was handed while the action ran, sorted, since each
+        /// hand-off runs in a process of its own.
+        /// </summary>
         static string[] Opened(Action act)
         {
             File.Delete(Run.Opened);
             act();
             System.Threading.Thread.Sleep(1000);
-            return File.Exists(Run.Opened) ? File.ReadAllLines(Run.Opened) : new string[0];
+            return File.Exists(Run.Opened) ? File.ReadAllLines(Run.Opened).OrderBy(l => l).ToArray() : new string[0];
         }
 
         [Fact]
         public void WindowCommandsActAndThePageHearsMaximized()
         {
+            File.Delete(Path.Combine(Run.Data, "window.txt"));  // a saved ",max" would maximise at start
             using (var run = new Run())
             {
                 bool Zoomed() => run.On(() => Native.IsZoomed(run.Window.Handle));
@@ -182,7 +187,7 @@ namespace PocketCrew.Tests
                     run.Expect("view cancels ftp://example.org/a");
                     run.Type("{\"cmd\":\"viewout\"}");
                 });
-                Assert.Equal(new[] { "mailto:crew@example.org", origin + "/view/c" }, opened);
+                Assert.Equal(new[] { origin + "/view/c", "mailto:crew@example.org" }, opened);
             }
         }
     }

@@ -15,6 +15,7 @@ namespace PocketCrew.Tests
         [Fact]
         public void SecondLaunchBringsTheFirstWindowBackRestored()
         {
+            File.Delete(Place);
             using (var run = new Run(helper: false, main: true))
             {
                 run.Type("{\"cmd\":\"min\"}");
