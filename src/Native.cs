@@ -8,6 +8,10 @@ using System.Runtime.InteropServices;
 
 namespace PocketCrew
 {
+    /// <summary>
+    /// What Windows Forms does not offer: the window's maximised and minimised state, the system
+    /// move loop, the taskbar flash, the frame metrics for a DPI and the keep-awake request.
+    /// </summary>
     static class Native
     {
         public const int SW_MAXIMIZE = 3, SW_MINIMIZE = 6, SW_RESTORE = 9;

@@ -1,7 +1,7 @@
 /*
- * The tests' harness: one window at a time, made as Program makes it on a UI thread of its own,
- * with the helper stand-in beside it, their own data and home folders, and every line that the
- * window, the Win32 stand-in and the helper print kept for the test to wait on.
+ * The tests' harness: one window at a time, made as Program makes it on the one UI thread, with
+ * the helper stand-in beside it, their own data and home folders, and every line that the window,
+ * the Win32 stand-in and the helper print kept for the test to wait on.
  */
 using System;
 using System.Collections.Concurrent;
@@ -86,15 +86,14 @@ namespace PocketCrew.Tests
         {
             home = home ?? Home;
             File.Delete(Path.Combine(home, "pc-window.json"));
-            var start = new ProcessStartInfo("python3", "\"" + Path.Combine(Repo, "stubs", "helper.py") + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            var script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "helper.py");
+            var start = new ProcessStartInfo("python3", "\"" + Path.GetFullPath(script) + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
             start.EnvironmentVariables["CLAUDE_TALK_HOME"] = home;
             Helper = Process.Start(start);
             Helper.OutputDataReceived += (s, e) => { if (e.Data != null) lock (printed) printed.Add(e.Data); };
             Helper.BeginOutputReadLine();
             for (int i = 0; i < 100 && !File.Exists(Path.Combine(home, "pc-window.json")); i++) Thread.Sleep(50);
         }
-
-        public static string Repo => Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
 
         /// <summary>
         /// Runs the call on the window's UI thread.
@@ -124,9 +123,9 @@ namespace PocketCrew.Tests
         /// <summary>
         /// Waits for a line of this run that holds the text and has not been taken yet.
         /// </summary>
-        public string Expect(string text, int ms = 10000)
+        public string Expect(string text)
         {
-            for (var wait = Stopwatch.StartNew(); wait.ElapsedMilliseconds < ms; Thread.Sleep(50))
+            for (var wait = Stopwatch.StartNew(); wait.ElapsedMilliseconds < 10000; Thread.Sleep(50))
                 lock (printed)
                 {
                     var all = All();
