@@ -10,9 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
-using System.Linq;
 using System.Net;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -162,7 +160,7 @@ namespace Microsoft.Web.WebView2.Core
         }
 
         /// <summary>
-        /// The page's HTML: http(s) by a GET that must answer 200, data: decoded, about: empty;
+        /// The page's HTML: http(s) by a GET that must answer 200, data: unescaped, about: empty;
         /// null for a failure or any other scheme.
         /// </summary>
         static string Read(string uri)
@@ -170,12 +168,7 @@ namespace Microsoft.Web.WebView2.Core
             try
             {
                 if (uri.StartsWith("about:")) return "";
-                if (uri.StartsWith("data:"))
-                {
-                    int comma = uri.IndexOf(',');
-                    string head = uri.Substring(5, comma - 5), body = uri.Substring(comma + 1);
-                    return head.EndsWith(";base64") ? Encoding.UTF8.GetString(Convert.FromBase64String(body)) : Uri.UnescapeDataString(body);
-                }
+                if (uri.StartsWith("data:")) return Uri.UnescapeDataString(uri.Substring(uri.IndexOf(',') + 1));
                 if (!uri.StartsWith("http:") && !uri.StartsWith("https:")) return null;
                 var request = (HttpWebRequest)WebRequest.Create(uri);
                 request.Timeout = 5000; request.Proxy = null;
@@ -193,12 +186,7 @@ namespace Microsoft.Web.WebView2.Core
         /// </summary>
         internal void Act(string action)
         {
-            if (action.StartsWith("open "))
-            {
-                var popup = new CoreWebView2NewWindowRequestedEventArgs { Uri = action.Substring(5).Trim() };
-                NewWindowRequested?.Invoke(this, popup);
-                if (!popup.Handled) Print("opens no window for " + popup.Uri);
-            }
+            if (action.StartsWith("open ")) NewWindowRequested?.Invoke(this, new CoreWebView2NewWindowRequestedEventArgs { Uri = action.Substring(5).Trim() });
             else if (action.StartsWith("go ")) Navigate(action.Substring(3).Trim());
             else if (action == "mic")
             {
@@ -207,12 +195,7 @@ namespace Microsoft.Web.WebView2.Core
                 Print("mic " + ask.State);
             }
             else if (action == "crash") { Print("crashed"); ProcessFailed?.Invoke(this, EventArgs.Empty); }
-            else
-            {
-                try { new JavaScriptSerializer().DeserializeObject(action); }
-                catch { Print("posts no JSON: " + action); return; }
-                WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs { WebMessageAsJson = action });
-            }
+            else WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs { WebMessageAsJson = action });
         }
     }
 }
@@ -261,7 +244,7 @@ namespace Microsoft.Web.WebView2.WinForms
             bool viewer = line.StartsWith("view ");
             var core = made.Count > (viewer ? 1 : 0) ? made[viewer ? 1 : 0].CoreWebView2 : null;
             if (core == null) Console.WriteLine((viewer ? "view" : "web") + " is not open");
-            else core.Act(viewer ? line.Substring(5) : line.Trim());
+            else core.Act((viewer ? line.Substring(5) : line).Trim());
         }
 
         protected override void OnPaint(PaintEventArgs e)
