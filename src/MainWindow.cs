@@ -269,8 +269,9 @@ namespace PocketCrew
                 OpenOutside(e.Uri);
             };
             // Only a failure after connecting resets, so a failed waiting page does not loop; a
+            // cancelled navigation, such as a link handed to the browser, is no failure; a
             // crashed renderer always resets.
-            core.NavigationCompleted += (s, e) => { if (!e.IsSuccess && ready) { ready = false; Waiting(); retry.Start(); } };
+            core.NavigationCompleted += (s, e) => { if (!e.IsSuccess && e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled && ready) { ready = false; Waiting(); retry.Start(); } };
             core.ProcessFailed += (s, e) => { ready = false; Waiting(); retry.Start(); };
 
             // Order matters: waiting page, then the awake state, then an immediate Connect, with

@@ -22,6 +22,7 @@ namespace Microsoft.Web.WebView2.Core
 {
     public enum CoreWebView2PermissionKind { UnknownPermission, Microphone }
     public enum CoreWebView2PermissionState { Default, Allow, Deny }
+    public enum CoreWebView2WebErrorStatus { Unknown, OperationCanceled }
 
     public class CoreWebView2EnvironmentOptions
     {
@@ -79,6 +80,7 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs
     {
         public bool IsSuccess { get; internal set; }
+        public CoreWebView2WebErrorStatus WebErrorStatus { get; internal set; }
     }
 
     public class CoreWebView2
@@ -128,16 +130,19 @@ namespace Microsoft.Web.WebView2.Core
         /// <summary>
         /// Acts on the UI thread after the call returns: NavigationStarting, then the page is read
         /// on a pool thread, and back on the UI thread the source, history, title and completion
-        /// follow, or only a failed completion.
+        /// follow, or only a failed completion. As the runtime does, a navigation that the handler
+        /// cancels, or that a newer one supersedes, completes failed with OperationCanceled.
         /// </summary>
         void Load(string uri, Action move) => ui.Post(_ =>
         {
             var starting = new CoreWebView2NavigationStartingEventArgs { Uri = uri };
             NavigationStarting?.Invoke(this, starting);
-            if (starting.Cancel) { Print("cancels " + uri); return; }
+            if (starting.Cancel) { Print("cancels " + uri); Canceled(); return; }
             int mine = ++navigation;
-            Task.Run(() => { var html = Read(uri); ui.Post(__ => { if (mine == navigation) Loaded(uri, html, move); }, null); });
+            Task.Run(() => { var html = Read(uri); ui.Post(__ => { if (mine == navigation) Loaded(uri, html, move); else Canceled(); }, null); });
         }, null);
+
+        void Canceled() => NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = false, WebErrorStatus = CoreWebView2WebErrorStatus.OperationCanceled });
 
         void Loaded(string uri, string html, Action move)
         {

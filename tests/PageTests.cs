@@ -104,6 +104,7 @@ namespace PocketCrew.Tests
                     {
                         run.Type("go " + uri);
                         run.Expect("web cancels " + uri);
+                        Assert.True(run.Field<bool>("ready"));  // the cancelled navigation keeps the dashboard
                     }
                     foreach (var uri in new[] { "https://example.org/pop", "http://127.0.0.1:9/pop", "mailto:crew@example.org", origin + "/view/pop" })
                         run.Type("open " + uri);
