@@ -131,18 +131,21 @@ namespace Microsoft.Web.WebView2.Core
         /// Acts on the UI thread after the call returns: NavigationStarting, then the page is read
         /// on a pool thread, and back on the UI thread the source, history, title and completion
         /// follow, or only a failed completion. As the runtime does, a navigation that the handler
-        /// cancels, or that a newer one supersedes, completes failed with OperationCanceled.
+        /// cancels completes failed with OperationCanceled.
         /// </summary>
         void Load(string uri, Action move) => ui.Post(_ =>
         {
             var starting = new CoreWebView2NavigationStartingEventArgs { Uri = uri };
             NavigationStarting?.Invoke(this, starting);
-            if (starting.Cancel) { Print("cancels " + uri); Canceled(); return; }
+            if (starting.Cancel)
+            {
+                Print("cancels " + uri);
+                NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = false, WebErrorStatus = CoreWebView2WebErrorStatus.OperationCanceled });
+                return;
+            }
             int mine = ++navigation;
-            Task.Run(() => { var html = Read(uri); ui.Post(__ => { if (mine == navigation) Loaded(uri, html, move); else Canceled(); }, null); });
+            Task.Run(() => { var html = Read(uri); ui.Post(__ => { if (mine == navigation) Loaded(uri, html, move); }, null); });
         }, null);
-
-        void Canceled() => NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = false, WebErrorStatus = CoreWebView2WebErrorStatus.OperationCanceled });
 
         void Loaded(string uri, string html, Action move)
         {
