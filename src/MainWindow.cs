@@ -172,7 +172,7 @@ namespace PocketCrew
         /// </summary>
         void OnSessionSwitch(object sender, SessionSwitchEventArgs e)
         {
-            bool? locked = e.Reason == SessionSwitchReason.SessionLock ? (bool?)true : e.Reason == SessionSwitchReason.SessionUnlock ? (bool?)false : null;
+            bool? locked = e.Reason == SessionSwitchReason.SessionLock ? true : e.Reason == SessionSwitchReason.SessionUnlock ? false : null;
             if (locked == null) return;
             var flag = locked.Value ? "true" : "false";
             Presence("{\"seen\":true,\"locked\":" + flag + "}", false);
