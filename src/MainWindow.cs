@@ -673,7 +673,7 @@ html,body{height:100%;margin:0}body{display:flex;flex-direction:column;backgroun
                 if (wa.IntersectsWith(new Rectangle(r.X, r.Y, Math.Max(r.Width, 100), 60))) on = true;
             }
             // Only the position moves, to the primary screen's corner; the size is kept.
-            if (!on) { Rectangle wa = Screen.PrimaryScreen.WorkingArea; r.Location = wa.Location; }
+            if (!on) r.Location = Screen.PrimaryScreen.WorkingArea.Location;
             normal = r;
             Bounds = r;
             startMax = max;
