@@ -82,9 +82,9 @@ namespace PocketCrew
             try {
                 // Runs the script from the user's Startup folder through the system wscript.exe
                 // without a window; a missing script or a failed start is ignored.
-                var shortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Startup), "claude-talk-helper.vbs");
-                if (File.Exists(shortcut))
-                    Process.Start(new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "wscript.exe"), "\"" + shortcut + "\"") { UseShellExecute = false, CreateNoWindow = true });
+                var script = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Startup), "claude-talk-helper.vbs");
+                if (File.Exists(script))
+                    Process.Start(new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "wscript.exe"), "\"" + script + "\"") { UseShellExecute = false, CreateNoWindow = true });
             } catch { }
         }
         /// <summary>
