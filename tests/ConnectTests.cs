@@ -1,5 +1,5 @@
 /*
- * J3 connecting to the helper, J4 back to waiting and reconnecting, J7 presence.
+ * Connecting to the helper, going back to waiting and reconnecting, and presence.
  */
 using System.IO;
 using System.Threading;

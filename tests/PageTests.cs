@@ -1,6 +1,6 @@
 /*
- * What the dashboard page drives through the page console: J5 window commands, J6 keep awake,
- * J8 where pages go, J9 the microphone, J10 and J11 the viewer.
+ * What the dashboard page drives through the page console: window commands, keep awake, where
+ * pages go, the microphone and the viewer.
  */
 using System;
 using System.Drawing;

@@ -1,5 +1,5 @@
 /*
- * J1 one window per session, J2 the window's place across runs.
+ * One window per session, and the window's place across runs.
  */
 using System.Drawing;
 using System.IO;
