@@ -139,6 +139,10 @@ namespace PocketCrew.Tests
         {
             var window = Window ?? Application.OpenForms.OfType<MainWindow>().SingleOrDefault();
             try { if (window != null && !window.IsDisposed) window.Invoke(new Action(window.Close)); } catch (ObjectDisposedException) { }
+            // A closed window's timers tick on, and its retries would crowd the next run's helper
+            // and Mono's thread pool; they are stopped on the UI thread once the window is gone.
+            if (window != null)
+                windows.Add(() => { foreach (var timer in typeof(MainWindow).GetFields(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Select(f => f.GetValue(window)).OfType<System.Windows.Forms.Timer>()) timer.Stop(); });
             if (Helper != null && !Helper.HasExited) Helper.Kill();
         }
     }
